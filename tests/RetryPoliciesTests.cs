@@ -41,17 +41,31 @@ public sealed class RetryPoliciesTests : IDisposable
         }
     }
 
-    private static HttpResponseMessage TooMany(RetryConditionHeaderValue? retryAfter) =>
-        new(HttpStatusCode.TooManyRequests) { Headers = { RetryAfter = retryAfter } };
+    private Task FailUntilAsync<TException>(int failures)
+        where TException : Exception, new()
+    {
+        FailUntil<TException>(failures);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    ///     Runs the 429 policy over a 429 with the supplied Retry-After, then a 200 when
+    ///     <paramref name="secondIsOk" />, else another 429.
+    /// </summary>
+    private Task<HttpResponseMessage> TooManyThen(RetryConditionHeaderValue? retryAfter, bool secondIsOk = true)
+    {
+        _calls = 0;
+        return _policies.TooManyRequestsRetryPolicy.ExecuteAsync(() => Task.FromResult(
+            ++_calls == 1 || !secondIsOk
+                ? new HttpResponseMessage(HttpStatusCode.TooManyRequests) { Headers = { RetryAfter = retryAfter } }
+                : new HttpResponseMessage()));
+    }
 
     [Fact]
     public async Task AuthenticationRetriesThreeTimesWithJitteredBackOff()
     {
-        await Assert.ThrowsAsync<AuthenticationException>(() => _policies.AuthenticationRetryPolicy.ExecuteAsync(() =>
-        {
-            FailUntil<AuthenticationException>(9);
-            return Task.CompletedTask;
-        }));
+        await Assert.ThrowsAsync<AuthenticationException>(() =>
+            _policies.AuthenticationRetryPolicy.ExecuteAsync(() => FailUntilAsync<AuthenticationException>(9)));
 
         Assert.Equal(4, _calls);
         Assert.Equal(3, _waits.Count);
@@ -65,11 +79,7 @@ public sealed class RetryPoliciesTests : IDisposable
     [Fact]
     public async Task BlobUploadRetriesLinearlyUpToCapInsideDayTimeout()
     {
-        await _policies.BlobUploadPolicy.ExecuteAsync(_ =>
-        {
-            FailUntil<InvalidOperationException>(8);
-            return Task.CompletedTask;
-        }, CancellationToken.None);
+        await _policies.BlobUploadPolicy.ExecuteAsync(_ => FailUntilAsync<InvalidOperationException>(8), CancellationToken.None);
 
         Assert.Equal([5, 10, 15, 20, 25, 30, 30, 30], _waits.Select(w => w.TotalMinutes));
         Assert.Equal(TimeSpan.FromDays(1), _timeout);
@@ -87,11 +97,7 @@ public sealed class RetryPoliciesTests : IDisposable
     [Fact]
     public async Task FileAccessRetriesIoErrorsThreeTimes()
     {
-        await Assert.ThrowsAsync<IOException>(() => _policies.FileAccessRetryPolicy.ExecuteAsync(() =>
-        {
-            FailUntil<IOException>(9);
-            return Task.CompletedTask;
-        }));
+        await Assert.ThrowsAsync<IOException>(() => _policies.FileAccessRetryPolicy.ExecuteAsync(() => FailUntilAsync<IOException>(9)));
 
         Assert.Equal(4, _calls);
         Assert.Equal([500, 1000, 1500], _waits.Select(w => w.TotalMilliseconds));
@@ -120,8 +126,7 @@ public sealed class RetryPoliciesTests : IDisposable
     [Fact]
     public async Task TooManyRequestsRetriesOnceAfterRetryAfterDelta()
     {
-        var response = await _policies.TooManyRequestsRetryPolicy.ExecuteAsync(() => Task.FromResult(
-            ++_calls == 1 ? TooMany(new RetryConditionHeaderValue(TimeSpan.FromSeconds(7))) : new HttpResponseMessage()));
+        var response = await TooManyThen(new RetryConditionHeaderValue(TimeSpan.FromSeconds(7)));
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal([TimeSpan.FromSeconds(7)], _waits);
@@ -130,23 +135,16 @@ public sealed class RetryPoliciesTests : IDisposable
     [Fact]
     public async Task TooManyRequestsRetryAfterDateRules()
     {
-        async Task<HttpResponseMessage> Run(RetryConditionHeaderValue? retryAfter, bool secondIsOk = true)
-        {
-            _calls = 0;
-            return await _policies.TooManyRequestsRetryPolicy.ExecuteAsync(() => Task.FromResult(
-                ++_calls == 1 || !secondIsOk ? TooMany(retryAfter) : new HttpResponseMessage()));
-        }
-
-        Assert.Equal(HttpStatusCode.OK, (await Run(new RetryConditionHeaderValue(DateTimeOffset.UtcNow.AddMinutes(1)))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await TooManyThen(new RetryConditionHeaderValue(DateTimeOffset.UtcNow.AddMinutes(1)))).StatusCode);
         Assert.InRange(Assert.Single(_waits), TimeSpan.FromSeconds(50), TimeSpan.FromMinutes(1));
 
-        Assert.Equal(HttpStatusCode.OK, (await Run(new RetryConditionHeaderValue(DateTimeOffset.UtcNow.AddMinutes(-1)))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await TooManyThen(new RetryConditionHeaderValue(DateTimeOffset.UtcNow.AddMinutes(-1)))).StatusCode);
         Assert.Equal(2, _calls);
 
-        Assert.Equal(HttpStatusCode.TooManyRequests, (await Run(null)).StatusCode);
+        Assert.Equal(HttpStatusCode.TooManyRequests, (await TooManyThen(null)).StatusCode);
         Assert.Equal(1, _calls);
 
-        Assert.Equal(HttpStatusCode.TooManyRequests, (await Run(new RetryConditionHeaderValue(TimeSpan.Zero), false)).StatusCode);
+        Assert.Equal(HttpStatusCode.TooManyRequests, (await TooManyThen(new RetryConditionHeaderValue(TimeSpan.Zero), false)).StatusCode);
         Assert.Equal(2, _calls);
         Assert.Single(_waits);
     }
