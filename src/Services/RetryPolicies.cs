@@ -141,9 +141,9 @@ public class RetryPolicies : IRetryPolicies
                     // zero and retries at once.
                     return delay > TimeSpan.Zero ? delay : TimeSpan.Zero;
                 },
-                (exception, sleepDuration, attemptNumber, context) =>
+                (outcome, sleepDuration, attemptNumber, context) =>
                 {
-                    _logger.LogDebug(exception.Exception,
+                    _logger.LogDebug(outcome.Exception,
                         "Too many requests have been sent to the API. Attempt {attemptNumber} {correlationId:B}, retrying in {sleepDuration}.",
                         attemptNumber, context.CorrelationId, sleepDuration);
 
