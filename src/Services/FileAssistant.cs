@@ -304,7 +304,6 @@ public class FileAssistant : IFileAssistant
             _retryPolicies.FileSystemDeleteRetryPolicy.Execute(() =>
             {
                 directory.Delete(true);
-                return;
             });
             
             _logger.LogTrace("Deleted directory \"{directory}\"", directory.FullName);
