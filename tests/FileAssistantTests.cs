@@ -197,6 +197,9 @@ public sealed class FileAssistantTests : IDisposable
             Path.Combine(_root, "Downloads", "AG", "1.2.3", $"{id:N}.zip"),
             _assistant.GetDownloadFile(id, "AG", version, url).FullName);
         Assert.Equal(
+            Path.Combine(_root, "Downloads", "AG", "1.2.3", $"{id:N}.zip"),
+            _assistant.GetDownloadFile(id, "AG", version, new Uri(url, "agent.zip?sig=a.b")).FullName);
+        Assert.Equal(
             Path.Combine(_root, "Downloads", "AG", "1.2.3", "named.bin"),
             _assistant.GetDownloadFile("AG", version, url, "named.bin").FullName);
     }

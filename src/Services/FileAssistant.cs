@@ -904,7 +904,7 @@ public class FileAssistant : IFileAssistant
         version.MustNotBeDefault();
         downloadUrl.MustNotBeDefault();
             
-        var extension = _fileSystemAccessor.Path.GetExtension(downloadUrl.ToString());
+        var extension = _fileSystemAccessor.Path.GetExtension(downloadUrl.AbsolutePath);
         extension.MustNotBeNullOrEmpty(nameof(downloadUrl));
         
         var directory = _directoryRetriever.GetDownloadsDirectory(code, version);
