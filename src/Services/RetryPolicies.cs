@@ -22,9 +22,9 @@ public class RetryPolicies : IRetryPolicies
 {
     /// <summary>
     /// Shared by every policy this instance builds, so jitter varies across calls rather than
-    /// repeating.
+    /// repeating; thread-safe, as those policies may run at the same time.
     /// </summary>
-    private readonly Random _jitterer = new();
+    private readonly Random _jitterer = Random.Shared;
     private readonly ILogger<IRetryPolicies> _logger;
 
     /// <summary>
